@@ -15,7 +15,7 @@ namespace PelsaNo
     /// </summary>
     public class CommonDAO
     {
-        protected string connectionString = Decrypt("ENCRYPTED_CONNECTION_STRING_PLACEHOLDER", "ENCRYPTION_KEY_PLACEHOLDER");
+        protected string connectionString = Decrypt(System.Configuration.ConfigurationManager.AppSettings["ConnectionString"], System.Configuration.ConfigurationManager.AppSettings["ConnectionKey"]);
 
         string TableName = string.Empty;
 

@@ -9,7 +9,7 @@ namespace PelsaNo
 {
     class DBHelper
     {
-        private static string sConn = Decrypt("ENCRYPTED_CONNECTION_STRING_PLACEHOLDER", "ENCRYPTION_KEY_PLACEHOLDER");
+        private static string sConn = Decrypt(System.Configuration.ConfigurationManager.AppSettings["ConnectionString"], System.Configuration.ConfigurationManager.AppSettings["ConnectionKey"]);
 
 
 
