@@ -42,7 +42,12 @@ namespace PelsaNo
         }
         #endregion
 
-        private static SqlConnection conn = new SqlConnection(sConn);
+        /// <summary>
+        /// 每个线程一个连接，多个线程同时调用时互不关闭对方的连接
+        /// </summary>
+        [ThreadStatic]
+        private static SqlConnection threadConn;
+        private static SqlConnection conn { get { return threadConn ?? (threadConn = new SqlConnection(sConn)); } }
 
         /// <summary>
         /// 打开数据库

@@ -258,6 +258,18 @@ namespace PelsaNo.Tests
             }
             DBHelper.Close();
             Assert.Equal(2, DBHelper.Execute("select * from RoleInfo where ID >= 90").Tables[0].Rows.Count);
+            // 几个线程同时调用
+            Exception error = null;
+            List<System.Threading.Thread> callers = new List<System.Threading.Thread>();
+            for (int t = 0; t < 4; t++)
+                callers.Add(new System.Threading.Thread(() =>
+                {
+                    try { for (int k = 0; k < 100; k++) Assert.Equal(90, DBHelper.ExecuteScalar("select min(ID) from RoleInfo where ID >= 90")); }
+                    catch (Exception e) { error = e; }
+                }));
+            callers.ForEach(caller => caller.Start());
+            callers.ForEach(caller => caller.Join());
+            Assert.Null(error);
         }
     }
 }
