@@ -27,7 +27,7 @@ CREATE TABLE UserInfo (
     Phone nvarchar(50),
     LoginTime datetime,
     CreationTime datetime,
-    dtBirthday datetime,
+    dtBirthday datetime DEFAULT GETDATE(),
     RoleId int DEFAULT 0,
     FounderID int DEFAULT 0,
     UserIdentity int DEFAULT 0,

@@ -555,7 +555,7 @@ namespace PelsaNo
             if (storeaddress != "")
             {
                 string[] address = storeaddress.Split(',');
-                string sql2 = "select count(1) from [Tissue].[dbo].TisInfo where Address=@province or Address=@city and display=1";
+                string sql2 = "select count(1) from [Tissue].[dbo].TisInfo where (Address=@province or Address=@city) and display=1";
                 SqlParameter[] para = new SqlParameter[2]{
                     new SqlParameter("@province",SqlDbType.NVarChar){Value=address[0]},
                     new SqlParameter("@city",SqlDbType.NVarChar){Value=address[1]}

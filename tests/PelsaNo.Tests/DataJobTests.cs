@@ -199,12 +199,14 @@ namespace PelsaNo.Tests
             Assert.True(dao.NewLoginName("store3", "pw3", "店员", "13800000012", 3, store));
             Assert.Equal(3, dao.GetRoleIdByName("store3"));
             Assert.Equal(store, dao.GetUserDetailedIDByName("store3"));
+            Assert.Equal("店员", dao.GetUserId(dao.GetUserIdByName("store3")).RealName);
         }
 
         [Fact]
         public void CheckAddressMatchesTheStoreAreaAgainstTheAreaList()
         {
             NewUser("area1", "13800000013");
+            StandIn.Sql("insert into [Tissue].[dbo].TisInfo (Address, display) values (@Address, 0)", new SqlParameter("@Address", "广东"));
             Assert.False(dao.CheckAddress("area1"));
 
             StandIn.Sql("insert into [Tissue].[dbo].TisInfo (Address, display) values (@Address, 1)", new SqlParameter("@Address", "深圳"));
