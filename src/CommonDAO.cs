@@ -265,17 +265,16 @@ namespace PelsaNo
         /// <summary>
         /// 查询
         /// </summary>
-        public object GetObj(string orderField, string viewName, string sqlWhere, SqlParameter[] param)
+        public object GetObj(string fields, string viewName, string sqlWhere, SqlParameter[] param)
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("select ");
-            sb.Append(orderField);
+            sb.Append(fields);
             sb.Append(" from ");
             sb.Append(viewName);
             sb.Append(" where 1=1 ");
             sb.Append(sqlWhere);
-            object count = SqlHelper.ExecuteScalar(connectionString, CommandType.Text, sb.ToString(), param);
-            return count;
+            return SqlHelper.ExecuteScalar(connectionString, CommandType.Text, sb.ToString(), param);
         }
         #endregion
 
@@ -283,17 +282,16 @@ namespace PelsaNo
         /// <summary>
         /// 查询
         /// </summary>
-        public DataTable GetDataset(string orderField, string viewName, string sqlWhere, SqlParameter[] param)
+        public DataTable GetDataset(string fields, string viewName, string sqlWhere, SqlParameter[] param)
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("select ");
-            sb.Append(orderField);
+            sb.Append(fields);
             sb.Append(" from ");
             sb.Append(viewName);
             sb.Append(" where 1=1 ");
             sb.Append(sqlWhere);
-            DataTable dt = SqlHelper.ExecuteDataset(connectionString, CommandType.Text, sb.ToString(), param).Tables[0];
-            return dt;
+            return SqlHelper.ExecuteDataset(connectionString, CommandType.Text, sb.ToString(), param).Tables[0];
         }
         #endregion
 
@@ -306,21 +304,20 @@ namespace PelsaNo
         /// <returns></returns>
         public string GetMd5(int code, string str)
         {
-            String cl = "";
-            String pwd = str;
-            byte[] buffer = System.Text.Encoding.Default.GetBytes(pwd);
+            String result = "";
+            byte[] buffer = System.Text.Encoding.Default.GetBytes(str);
             System.Security.Cryptography.MD5 md5 = new System.Security.Cryptography.MD5CryptoServiceProvider();
             byte[] MD5Hash = md5.ComputeHash(buffer);
-            string str2 = BitConverter.ToString(MD5Hash).Replace("-", "");
+            string hex = BitConverter.ToString(MD5Hash).Replace("-", "");
             if (code == 16)
             {
-                cl = str2.Substring(8, 16);
+                result = hex.Substring(8, 16);
             }
             if (code == 32)
             {
-                cl = str2;
+                result = hex;
             }
-            return cl;
+            return result;
         }
 
         #endregion
