@@ -42,7 +42,7 @@ namespace PelsaNo
                 new SqlParameter("@pass",SqlDbType.NVarChar){Value=passWord}
             };
             object obj = SqlHelper.ExecuteScalar(connectionString, CommandType.Text, strsql, parameters);
-            return obj != null ? true : false;
+            return obj != null;
         }
         #endregion
 
@@ -257,7 +257,7 @@ namespace PelsaNo
             var ds = SqlHelper.ExecuteDataset(connectionString, CommandType.Text, sb.ToString(), sps);
 
 
-            return ds.Tables.Count > 0 ? ds.Tables[0].Rows.Count > 0 : false;
+            return ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0;
         }
 
 
@@ -342,7 +342,7 @@ namespace PelsaNo
         {
             string passWordMd5 = GetMd5(32, passWord);//原始密码
             string passWordtoMd5 = GetMd5(32, passWordto);//转换密码
-            string sql = string.Format("update UserInfo set [PassWord] = @passWordtos where ID = @ID and [PassWord] = @passWords");
+            string sql = "update UserInfo set [PassWord] = @passWordtos where ID = @ID and [PassWord] = @passWords";
             SqlParameter[] param = new SqlParameter[] { 
                 new SqlParameter("@passWordtos",SqlDbType.NVarChar){Value=passWordtoMd5},
                 new SqlParameter("@ID",SqlDbType.Int){Value=userid},
@@ -358,7 +358,7 @@ namespace PelsaNo
         {
             string passWord = "123456"; //默认密码
             string passWordMd5 = GetMd5(32, passWord);//原始密码
-            string sql = string.Format("update UserInfo set [PassWord] = @passWords where ID = @ID");
+            string sql = "update UserInfo set [PassWord] = @passWords where ID = @ID";
             SqlParameter[] param = new SqlParameter[] { 
                 new SqlParameter("@ID",SqlDbType.Int){Value=id},
                 new SqlParameter("@passWords",SqlDbType.NVarChar){Value=passWordMd5}
@@ -383,9 +383,9 @@ namespace PelsaNo
             return DataTableToList<VMUserInfo>(dtBody);
         }
 
-        public object GetUserListCount(string p, SqlParameter[] param)
+        public object GetUserListCount(string sqlWhere, SqlParameter[] param)
         {
-            return GetDataCount("GetUserList", p, param);
+            return GetDataCount("GetUserList", sqlWhere, param);
         }
         #endregion
 
@@ -411,7 +411,7 @@ namespace PelsaNo
         {
             string sql = "select top 1 KeyID Mac from dbo.UserKey where Mac =@Mac";
             SqlParameter param = new SqlParameter("@Mac", SqlDbType.NVarChar) { Value = mac_src };
-            object obj = SqlHelper.ExecuteScalar(connectionString, CommandType.Text, sql.ToString(), new SqlParameter[] { param });
+            object obj = SqlHelper.ExecuteScalar(connectionString, CommandType.Text, sql, new SqlParameter[] { param });
             return obj == null ? "" : obj.ToString();
         }
         #endregion
@@ -472,7 +472,7 @@ namespace PelsaNo
         #region 门界面账号中插入密码
         /// <summary>
         ///门界面账号中插入密码
-        /// <summary>
+        /// </summary>
         public bool InsertUDPhone(string phone, string Username, string PassWord, string StoreHead)
         {
             //先根据手机号查询出Id
@@ -489,7 +489,7 @@ namespace PelsaNo
             //存储到UserInfo
             string sql1 = "Insert into UserInfo (UserGroupID,UserName,[PassWord],RealName,Phone,LoginTime,CreationTime,dtBirthday,RoleId,Dispay) values"
                  + "(@UserGroupID,@UserName,@PassWord,@RealName,@Phone,null,GETDATE(),GETDATE(),2,1)";
-            SqlParameter[] sqls ={  new SqlParameter("@UserGroupID",SqlDbType.NVarChar){Value=@UdID},
+            SqlParameter[] sqls ={  new SqlParameter("@UserGroupID",SqlDbType.NVarChar){Value=UdID},
                                      new SqlParameter("@UserName",SqlDbType.NVarChar){Value=Username},
                                      new SqlParameter("@PassWord",SqlDbType.NVarChar){Value=passWord},
                                      new SqlParameter("@RealName",SqlDbType.NVarChar){Value=StoreHead},
@@ -503,7 +503,7 @@ namespace PelsaNo
         #region 存储新的登录账号
         /// <summary>
         /// 存储新的登录账号
-        /// <summary>
+        /// </summary>
         public bool NewLoginName(string Username, string PassWord, string StoreHead, string Phone, int RoleId, int UdID)
         {
             string passWord = GetMd5(32, PassWord);
@@ -530,7 +530,7 @@ namespace PelsaNo
         #region 获取创建者的身份
         /// <summary>
         /// 获取创建者的身份
-        /// <summary>
+        /// </summary>
         public int GetUserIdentity(string createMan) {
             string sql = "select UserIdentity from userinfo where UserName=@UserName";
             SqlParameter param = new SqlParameter("@UserName", SqlDbType.NVarChar) { Value = createMan };
@@ -543,7 +543,7 @@ namespace PelsaNo
         #region 验证门管理员的经营范围是否合法
         /// <summary>
         /// 验证门管理员的经营范围是否合法
-        /// <summary>
+        /// </summary>
         public bool CheckAddress(string userName)
         {
             string sql = "select StoreAddress from UserDetailedInfo inner join UserInfo on UserDetailedInfo.ID=UserInfo.UserGroupID where UserName=@UserName";
@@ -571,7 +571,7 @@ namespace PelsaNo
         #region 验证账号是否有保存进机的权限
         /// <summary>
         /// 验证账号是否有保存进机的权限
-        /// <summary>
+        /// </summary>
         public int GetTisRoleIdByName(string sqlwhere, SqlParameter[] param)
         {
             
