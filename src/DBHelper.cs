@@ -105,12 +105,12 @@ namespace PelsaNo
         /// <returns></returns>
         public static int ExecuteNonQuery(string sSql)
         {
-            int flag;
+            int rows;
             SqlCommand cmd = new SqlCommand(sSql, conn);
             try
             {
                 Open();
-                flag = cmd.ExecuteNonQuery();
+                rows = cmd.ExecuteNonQuery();
             }
             catch
             {
@@ -120,7 +120,7 @@ namespace PelsaNo
             {
                 Close();
             }
-            return flag;
+            return rows;
         }
         /// <summary>
         /// 增加、删除、修改可以用此方法。执行多个SQL语句，实现多重数据库更新
